@@ -22,9 +22,7 @@ public sealed class DiagnosticRunnerTests
         Assert.Equal(3, report.Targets.Count);
         Assert.All(report.Targets, target =>
         {
-            Assert.True(target.Tcp443!.Ok && target.Https!.Ok && target.Icmp!.Ok, target.Name);
-            Assert.StartsWith("TLS: 3/3", target.Tls!.Detail);
-            Assert.Contains("валиден", target.Tls.Detail);
+            Assert.True(target.Tcp443!.Ok && target.Tls!.Ok && target.Https!.Ok && target.Icmp!.Ok, target.Name);
             Assert.Equal(target.Sni, target.Tls.Data!["sni"]);
         });
         Assert.Equal(5, report.Domains.Count(domain => domain.Dns!.Ok));
