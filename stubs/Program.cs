@@ -7,6 +7,8 @@ using System.Text.Json;
 
 var app = WebApplication.Create(args);
 var reports = Environment.GetEnvironmentVariable("STUB_REPORTS") ?? Path.GetTempPath();
+// DoH's JSON keeps its names as written ("Status", "Answer"), unlike ASP.NET's camelCase default.
+var dohJson = new JsonSerializerOptions();
 
 // The identity row of an address in ipinfo.tsv (address, org, country, city), or null.
 string[]? Identity(IPAddress? address) => File.ReadLines(Path.Combine(app.Environment.ContentRootPath, "ipinfo.tsv"))
@@ -45,11 +47,11 @@ app.MapGet("/dns-query", async (string name) =>
     {
         var addresses = await Dns.GetHostAddressesAsync(name, AddressFamily.InterNetwork);
         return Results.Json(new { Status = 0, Answer = addresses.Select(a => new { name, type = 1, data = a.ToString() }) },
-            new JsonSerializerOptions(), "application/dns-json");
+            dohJson, "application/dns-json");
     }
     catch (SocketException)
     {
-        return Results.Json(new { Status = 3 }, new JsonSerializerOptions(), "application/dns-json");
+        return Results.Json(new { Status = 3 }, dohJson, "application/dns-json");
     }
 });
 
