@@ -629,6 +629,7 @@ public sealed class DiagnosticRunner
                 }
             };
         }
+        finally { cert?.Dispose(); }
     }
 
     private static async Task<CheckResult> HttpsAsync(string url, CancellationToken ct)
