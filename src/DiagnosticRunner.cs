@@ -101,13 +101,13 @@ public sealed class DiagnosticRunner
                 log("[WARN] Выходной IP совпадает с адресом NORVABEX — трафик идёт через наш сервис/VPN.");
             }
 
-            var start = await RunSampleAsync(cancellationToken, log, true);
-            report.Samples.Add(start);
+            var firstSample = await RunSampleAsync(cancellationToken, log, true);
+            report.Samples.Add(firstSample);
             // The report-level target, domain and control results come from the first sample only;
             // later samples feed only latency, timeline and summary.
-            report.Targets = start.Targets;
-            report.Domains = start.Domains;
-            report.Controls = start.Controls;
+            report.Targets = firstSample.Targets;
+            report.Domains = firstSample.Domains;
+            report.Controls = firstSample.Controls;
             // The quick run is complete after one sample; the extended run starts at 1% and
             // advances with time.
             progress(extended ? 1 : 100);
@@ -1039,10 +1039,10 @@ public sealed class DiagnosticRunner
 
         // True if any sample had at least one target that passed both TCP and HTTPS; without such
         // a sample the run is "failed" whatever else passed.
-        var lastSample = report.Samples.Any(sample => sample.Targets.Any(target => target.Tcp443?.Ok == true && target.Https?.Ok == true));
-        summary.DirectConfirmation = !vpnActive && lastSample;
+        var anyTargetReachable = report.Samples.Any(sample => sample.Targets.Any(target => target.Tcp443?.Ok == true && target.Https?.Ok == true));
+        summary.DirectConfirmation = !vpnActive && anyTargetReachable;
 
-        if (!lastSample)
+        if (!anyTargetReachable)
         {
             summary.Status = "failed";
         }
