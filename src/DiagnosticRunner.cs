@@ -440,7 +440,7 @@ public sealed class DiagnosticRunner
         for (var i = 0; i < 3; i++)
         {
             results.Add(await TcpAsync(host, 443, ct));
-            await Task.Delay(ExtendedIntervalSeconds, ct);
+            await Task.Delay(60, ct);
         }
 
         return MergeAttempts(results, "TCP");
@@ -452,7 +452,7 @@ public sealed class DiagnosticRunner
         for (var i = 0; i < 3; i++)
         {
             results.Add(await TlsAsync(host, sni, ct));
-            await Task.Delay(ExtendedIntervalSeconds, ct);
+            await Task.Delay(60, ct);
         }
 
         return MergeAttempts(results, "TLS");
@@ -464,7 +464,7 @@ public sealed class DiagnosticRunner
         for (var i = 0; i < 3; i++)
         {
             results.Add(await HttpsAsync(url, ct));
-            await Task.Delay(ExtendedIntervalSeconds, ct);
+            await Task.Delay(60, ct);
         }
 
         return MergeAttempts(results, "HTTPS");
@@ -787,7 +787,7 @@ public sealed class DiagnosticRunner
                 result.Add(new Hop { Ttl = ttl, Status = ex.GetType().Name });
             }
 
-            await Task.Delay(ExtendedIntervalSeconds, ct);
+            await Task.Delay(60, ct);
         }
 
         return result;
