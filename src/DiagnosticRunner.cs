@@ -54,7 +54,7 @@ public sealed class DiagnosticRunner
         var handler = new SocketsHttpHandler
         {
             ConnectTimeout = TimeSpan.FromSeconds(6),
-            AutomaticDecompression = System.Net.DecompressionMethods.All,
+            AutomaticDecompression = DecompressionMethods.All,
             PooledConnectionLifetime = TimeSpan.FromMinutes(5)
         };
 
@@ -369,7 +369,7 @@ public sealed class DiagnosticRunner
             info.LocalAddress = normal.GetIPProperties()
                 .UnicastAddresses
                 .Select(a => a.Address)
-                .Where(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && !IPAddress.IsLoopback(a) && !a.ToString().StartsWith("169.254.", StringComparison.Ordinal))
+                .Where(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a) && !a.ToString().StartsWith("169.254.", StringComparison.Ordinal))
                 .Select(a => a.ToString())
                 .FirstOrDefault();
         }
@@ -669,8 +669,8 @@ public sealed class DiagnosticRunner
             var lookup = Task.Run(() => Dns.GetHostAddresses(domain), ct);
             var addresses = await lookup.WaitAsync(TimeSpan.FromSeconds(6), ct);
             sw.Stop();
-            var ipv4 = addresses.Where(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork).Select(a => a.ToString()).Distinct().ToList();
-            var ipv6 = addresses.Where(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6).Select(a => a.ToString()).Distinct().ToList();
+            var ipv4 = addresses.Where(a => a.AddressFamily == AddressFamily.InterNetwork).Select(a => a.ToString()).Distinct().ToList();
+            var ipv6 = addresses.Where(a => a.AddressFamily == AddressFamily.InterNetworkV6).Select(a => a.ToString()).Distinct().ToList();
             return new CheckResult
             {
                 Ok = addresses.Length > 0,
